@@ -1,3 +1,5 @@
+using DS3_Tool;
+
 namespace DraneNix
 {
     /// <summary>
@@ -27,6 +29,6 @@ namespace DraneNix
         {
             return EBus.Dissconnect(IndexInBus);
         }
-        internal JoystickConfig OptionConfig = new JoystickConfig();
+        internal Profile OptionConfig = new Profile();
     }
 }

@@ -1,3 +1,4 @@
+using DS3_Tool;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Runtime.InteropServices;
@@ -252,7 +253,7 @@ namespace DraneNix
         /// <param name="config">Joystick配置实例</param>
         /// <param name="index">索引</param>
         /// <returns>成功</returns>
-        internal bool config(ref JoystickConfig config, byte index)
+        internal bool config(ref Profile config, byte index)
         {
             // Byte 0 is the report ID: 0xFF for vendor 0x054C and 0 for every other vendor.
             byte[] temp = new byte[256];
@@ -276,10 +277,10 @@ namespace DraneNix
                 temp[5] = config.mouseSpeed;
                 // Each entry takes two bytes and the last index is 255, so up to 77 entries fit in
                 // either layout. More entries throw IndexOutOfRangeException.
-                for (int i = 0; i < config.JoystickMM.Length; i++)
+                for (int i = 0; i < config.MM.Length; i++)
                 {
-                    temp[101 + (i * 2)] = config.JoystickMM[i].Commandtype;
-                    temp[102 + (i * 2)] = config.JoystickMM[i].CommandValue;
+                    temp[101 + (i * 2)] = config.MM[i].commandtype;
+                    temp[102 + (i * 2)] = config.MM[i].commandValue;
                 }
             }
             else
@@ -289,10 +290,10 @@ namespace DraneNix
                 temp[1] = (byte)5; temp[2] = index;
                 temp[3] = config.gamepadMod; temp[4] = config.lvibration; temp[5] = config.rvibration;
                 temp[6] = config.mouseSpeed;
-                for (int i = 0; i < config.JoystickMM.Length; i++)
+                for (int i = 0; i < config.MM.Length; i++)
                 {
-                    temp[102 + (i * 2)] = config.JoystickMM[i].Commandtype;
-                    temp[103 + (i * 2)] = config.JoystickMM[i].CommandValue;
+                    temp[102 + (i * 2)] = config.MM[i].commandtype;
+                    temp[103 + (i * 2)] = config.MM[i].commandValue;
                 }
             }
             try
