@@ -132,7 +132,7 @@ namespace DS3_Tool
         /// <value>The gamepad mod.</value>
         internal byte GamepadMod
         {
-            get { return 1; }
+            get { return gamepadMod; }
             set { gamepadMod = value; }
         }
     }

@@ -220,11 +220,11 @@ namespace DraneNix
                                 // or higher. Older versions keep the default text.
                                 if (DeviceInf.Version >= 4)        //Manufacturer Name
                                 {
-                                    if (DeviceInf.Manufacturer < 60)
+                                    if (DeviceInf.Manufacturer <= 60)
                                     {
                                         // Entry 0 of the name table is "Unknow", so chip code n
                                         // maps to index n + 1. For example, code 0 gives "Ericsson
-                                        // Technology Licensing". Codes of 60 or more leave
+                                        // Technology Licensing". Codes above 60 leave
                                         // Manufacturer at its default.
                                         Manufacturer = Manufacturer_Commany_Name[DeviceInf.Manufacturer + 1];
                                     }

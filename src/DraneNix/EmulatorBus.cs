@@ -181,9 +181,9 @@ namespace DraneNix
                             // Must run before isBTdevice(), because DeviceType comes from this
                             // report.
                             ByteArrayToStructure(temp, ref DeviceInf);
-                            // The bound of 60 keeps Manufacturer + 1 inside the 62-entry table.
+                            // Codes up to 60 keep Manufacturer + 1 inside the 62-entry table.
                             // For example, code 16 picks entry 17.
-                            if (isBTdevice() && DeviceInf.Version >= 4 && DeviceInf.Manufacturer < 60)
+                            if (isBTdevice() && DeviceInf.Version >= 4 && DeviceInf.Manufacturer <= 60)
                             { Manufacturer = Manufacturer_Commany_Name[DeviceInf.Manufacturer + 1]; }
                             break;
                     }
