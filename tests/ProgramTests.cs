@@ -91,9 +91,10 @@ namespace DS3_Tool.Tests
         }
 
         [Fact]
-        public void Info_LeavesManufacturerUnknownForCode60AndBelowVersion4()
+        public void Info_NamesCode60AndLeavesManufacturerUnknownForCode61AndBelowVersion4()
         {
-            Assert.Contains("Manufacturer: Unknow!\n", Run(Device(Adapter, AdapterReport(4, 60))));
+            Assert.Contains("Manufacturer: Research In Motion\n", Run(Device(Adapter, AdapterReport(4, 60))));
+            Assert.Contains("Manufacturer: Unknow!\n", Run(Device(Adapter, AdapterReport(4, 61))));
             Assert.Contains("Manufacturer: Unknow!\n", Run(Device(Adapter, AdapterReport(3, 15))));
         }
 
