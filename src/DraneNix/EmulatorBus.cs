@@ -149,11 +149,11 @@ namespace DraneNix
                             reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref t, ref temp, ref result);
                             // DeviceType 1 makes isBTdevice() return true. The 0x0268 branch sets
                             // 0 instead, which means USB.
-                            DeviceInf.DeviceType = (byte)1;
-                            DeviceInf.Version = (byte)3;
-                            DeviceInf.Revision = (byte)0;
-                            DeviceInf.id = (byte)0;
-                            DeviceInf.id2 = (byte)0xFF;
+                            DeviceInf.DeviceType = 1;
+                            DeviceInf.Version = 3;
+                            DeviceInf.Revision = 0;
+                            DeviceInf.id = 0;
+                            DeviceInf.id2 = 0xFF;
                             // The address comes from offsets 1 to 6 of this report, not from the
                             // DEVICE_INF offsets 6 to 11.
                             DeviceInf.BTaddr[0] = temp[1];
@@ -164,10 +164,10 @@ namespace DraneNix
                             DeviceInf.BTaddr[5] = temp[6];
                             break;
                         case 0x0268:
-                            DeviceInf.DeviceType = (byte)0;
-                            DeviceInf.Version = (byte)3;
-                            DeviceInf.Revision = (byte)0;
-                            DeviceInf.id = (byte)0;
+                            DeviceInf.DeviceType = 0;
+                            DeviceInf.Version = 3;
+                            DeviceInf.Revision = 0;
+                            DeviceInf.id = 0;
                             DeviceInf.id2 = 0xFF;
                             break;
                     }
@@ -176,7 +176,7 @@ namespace DraneNix
                     switch (Hidintface.DeviceAttributes.ProductID)
                     {
                         case 0x0008:
-                            temp[0] = (byte)0;
+                            temp[0] = 0;
                             reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref t, ref temp, ref result);
                             // Must run before isBTdevice(), because DeviceType comes from this
                             // report.
@@ -260,11 +260,11 @@ namespace DraneNix
             switch (Hidintface.DeviceAttributes.VendorID)
             {
                 case 0x054C:
-                    temp[0] = (byte)0xFF;
+                    temp[0] = 0xFF;
                     break;
                 case 0x8888:
                 default:
-                    temp[0] = (byte)0;
+                    temp[0] = 0;
                     break;
             }
             // Reads the device again so the layout chosen below matches the current Version.
@@ -273,7 +273,7 @@ namespace DraneNix
             {
                 // Below Version 5 there is no slot byte, so index is ignored and the map pairs
                 // start at offset 101.
-                temp[1] = (byte)1; temp[2] = config.gamepadMod; temp[3] = config.lvibration; temp[4] = config.rvibration;
+                temp[1] = 1; temp[2] = config.gamepadMod; temp[3] = config.lvibration; temp[4] = config.rvibration;
                 temp[5] = config.mouseSpeed;
                 // Each entry takes two bytes and the last index is 255, so up to 77 entries fit in
                 // either layout. More entries throw IndexOutOfRangeException.
@@ -287,7 +287,7 @@ namespace DraneNix
             {
                 // From Version 5 on, the slot index takes byte 2 and every later field moves up
                 // one, so the pairs start at offset 102.
-                temp[1] = (byte)5; temp[2] = index;
+                temp[1] = 5; temp[2] = index;
                 temp[3] = config.gamepadMod; temp[4] = config.lvibration; temp[5] = config.rvibration;
                 temp[6] = config.mouseSpeed;
                 for (int i = 0; i < config.MM.Length; i++)
@@ -330,11 +330,11 @@ namespace DraneNix
             switch (Hidintface.DeviceAttributes.VendorID)
             {
                 case 0x054C:
-                    temp[0] = (byte)0x01;
-                    temp[1] = (byte)0xF5;
-                    temp[2] = (byte)0x03;
-                    temp[3] = (byte)0x01;
-                    temp[4] = (byte)0;
+                    temp[0] = 0x01;
+                    temp[1] = 0xF5;
+                    temp[2] = 0x03;
+                    temp[3] = 0x01;
+                    temp[4] = 0;
                     temp[5] = btadrr[5];
                     temp[6] = btadrr[4];
                     temp[7] = btadrr[3];
@@ -349,13 +349,13 @@ namespace DraneNix
                     {
                         // The Version 5 layout replaces the single 0xFF with 0xFD, 0x08, which
                         // moves the address one byte later, to offsets 7 to 12.
-                        temp[0] = (byte)0x00;
-                        temp[1] = (byte)0xFD;
-                        temp[2] = (byte)0x08;
-                        temp[3] = (byte)0xF5;
-                        temp[4] = (byte)0x03;
-                        temp[5] = (byte)0x01;
-                        temp[6] = (byte)0;
+                        temp[0] = 0x00;
+                        temp[1] = 0xFD;
+                        temp[2] = 0x08;
+                        temp[3] = 0xF5;
+                        temp[4] = 0x03;
+                        temp[5] = 0x01;
+                        temp[6] = 0;
                         temp[7] = btadrr[5];
                         temp[8] = btadrr[4];
                         temp[9] = btadrr[3];
@@ -365,12 +365,12 @@ namespace DraneNix
                     }
                     else
                     {
-                        temp[0] = (byte)0x00;
-                        temp[1] = (byte)0xFF;
-                        temp[2] = (byte)0xF5;
-                        temp[3] = (byte)0x03;
-                        temp[4] = (byte)0x01;
-                        temp[5] = (byte)0;
+                        temp[0] = 0x00;
+                        temp[1] = 0xFF;
+                        temp[2] = 0xF5;
+                        temp[3] = 0x03;
+                        temp[4] = 0x01;
+                        temp[5] = 0;
                         temp[6] = btadrr[5];
                         temp[7] = btadrr[4];
                         temp[8] = btadrr[3];
@@ -454,15 +454,15 @@ namespace DraneNix
             switch (Hidintface.DeviceAttributes.VendorID)
             {
                 case 0x054C:
-                    temp[0] = (byte)0xFF;
+                    temp[0] = 0xFF;
                     break;
                 case 0x8888:
                 default:
-                    temp[0] = (byte)0;
+                    temp[0] = 0;
                     break;
             }
             // Command 4 is followed by the button byte and then x, y and z as single bytes.
-            temp[1] = (byte)4; temp[2] = button; temp[3] = x; temp[4] = y; temp[5] = z;
+            temp[1] = 4; temp[2] = button; temp[3] = x; temp[4] = y; temp[5] = z;
             try
             {
                 Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
