@@ -298,9 +298,8 @@ namespace DraneNix
             }
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
                 // Exceptions from Write reach the caller unchanged through the rethrow.
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
 
@@ -384,8 +383,7 @@ namespace DraneNix
 
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
         }
@@ -417,8 +415,7 @@ namespace DraneNix
             temp[7] = rLevel;
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
         }
@@ -432,8 +429,7 @@ namespace DraneNix
             temp[2] = index;
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
         }
@@ -465,8 +461,7 @@ namespace DraneNix
             temp[1] = 4; temp[2] = button; temp[3] = x; temp[4] = y; temp[5] = z;
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
         }
@@ -558,8 +553,7 @@ namespace DraneNix
             temp[41] = 0;
             try
             {
-                Hid.OutFeatureReport report1 = new Hid.OutFeatureReport();
-                return report1.Write(temp, HidHandle);
+                return new Hid.OutFeatureReport().Write(temp, HidHandle);
             }
             catch (Exception) { throw; }
         }
