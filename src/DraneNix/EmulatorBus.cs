@@ -110,16 +110,16 @@ namespace DraneNix
             var length = Marshal.SizeOf(obj);
 
 
-            IntPtr i = Marshal.AllocHGlobal(length);
+            IntPtr buffer = Marshal.AllocHGlobal(length);
 
 
-            Marshal.Copy(bytearray, 0, i, length);
+            Marshal.Copy(bytearray, 0, buffer, length);
 
 
             // PtrToStructure builds a new value, so every field of obj is replaced, including
             // arrays the caller set earlier.
-            obj = (DEVICE_INF)Marshal.PtrToStructure(i, obj.GetType());
-            Marshal.FreeHGlobal(i);
+            obj = (DEVICE_INF)Marshal.PtrToStructure(buffer, obj.GetType());
+            Marshal.FreeHGlobal(buffer);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace DraneNix
             // Refreshes DeviceAttributes and DeviceInf from the device. config calls this each
             // time, while the other senders use whatever it last stored.
             Hid.HidD_GetAttributes(HidHandle, ref Hidintface.DeviceAttributes);
-            bool result = false, t = false;
+            bool result = false, myDeviceDetected = false;
             Hid.InFeatureReport reportIn = new Hid.InFeatureReport();
             byte[] temp = new byte[300];
             // Reset on each call. Paths that don't fill it leave all six bytes zero.
@@ -146,7 +146,7 @@ namespace DraneNix
                             // Byte 0 selects the report. This vendor uses 0xFF where 0x8888 uses
                             // 0.
                             temp[0] = 0xff;
-                            reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref t, ref temp, ref result);
+                            reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref myDeviceDetected, ref temp, ref result);
                             // DeviceType 1 makes isBTdevice() return true. The 0x0268 branch sets
                             // 0 instead, which means USB.
                             DeviceInf.DeviceType = 1;
@@ -177,7 +177,7 @@ namespace DraneNix
                     {
                         case 0x0008:
                             temp[0] = 0;
-                            reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref t, ref temp, ref result);
+                            reportIn.Read(HidHandle, ReadHandle, WriteHandle, ref myDeviceDetected, ref temp, ref result);
                             // Must run before isBTdevice(), because DeviceType comes from this
                             // report.
                             ByteArrayToStructure(temp, ref DeviceInf);
