@@ -20,7 +20,7 @@ namespace DraneNix
         #region 字段
         /// <summary>
         /// Keeps this text unless getInf finds a BT adapter with Version 4 or higher and a
-        /// manufacturer code below 60.
+        /// manufacturer code of 60 or below.
         /// </summary>
         internal string Manufacturer = "Unknow!";
         internal Hid Hidintface = new Hid();
