@@ -315,8 +315,7 @@ namespace DraneNix
             }
             try
             {
-                Hid.OutFeatureReport OutFeatureReport2 = new Hid.OutFeatureReport();
-                return OutFeatureReport2.Write(buffer, HidHandle);
+                return new Hid.OutFeatureReport().Write(buffer, HidHandle);
             }
             catch (Exception error)
             {
@@ -387,8 +386,7 @@ namespace DraneNix
 
             try
             {
-                Hid.OutFeatureReport OutFeatureReport2 = new Hid.OutFeatureReport();
-                return OutFeatureReport2.Write(buffer, HidHandle);
+                return new Hid.OutFeatureReport().Write(buffer, HidHandle);
             }
             catch (Exception error)
             {
@@ -414,8 +412,7 @@ namespace DraneNix
             buffer[7] = rightMotor;
             try
             {
-                Hid.OutFeatureReport OutFeatureReport2 = new Hid.OutFeatureReport();
-                return OutFeatureReport2.Write(buffer, HidHandle);
+                return new Hid.OutFeatureReport().Write(buffer, HidHandle);
             }
             catch (Exception error)
             {
@@ -449,8 +446,7 @@ namespace DraneNix
             buffer[5] = z;
             try
             {
-                Hid.OutFeatureReport OutFeatureReport2 = new Hid.OutFeatureReport();
-                return OutFeatureReport2.Write(buffer, HidHandle);
+                return new Hid.OutFeatureReport().Write(buffer, HidHandle);
             }
             catch (Exception error)
             {
@@ -484,8 +480,7 @@ namespace DraneNix
 
             try
             {
-                Hid.OutFeatureReport OutFeatureReport2 = new Hid.OutFeatureReport();
-                return OutFeatureReport2.Write(buffer, HidHandle);
+                return new Hid.OutFeatureReport().Write(buffer, HidHandle);
             }
             catch (Exception error)
             {
